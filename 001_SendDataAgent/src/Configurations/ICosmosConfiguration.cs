@@ -1,0 +1,11 @@
+namespace SendDataAgent.Configurations
+{
+    /// <summary>
+    /// Portal base address and API version, read from AgentConfiguration.
+    /// </summary>
+    public interface ICosmosConfiguration
+    {
+        string EnderecoWebApiPortal { get; }
+        string ApiVersion { get; }
+    }
+}

@@ -1,0 +1,10 @@
+namespace SendDataAgent.Configurations
+{
+    /// <summary>
+    /// Storage directory, relative to the working directory, where result files are written.
+    /// </summary>
+    public interface IFileSystemConfiguration
+    {
+        string ArmazenamentoDeArquivos { get; }
+    }
+}

@@ -1,0 +1,11 @@
+namespace SendDataAgent.Configurations
+{
+    /// <summary>
+    /// Broker host and virtual host, read from configuration.
+    /// </summary>
+    public interface IRabbitConfiguration
+    {
+        string VirtualHost { get; }
+        string RabbitLocation { get; }
+    }
+}

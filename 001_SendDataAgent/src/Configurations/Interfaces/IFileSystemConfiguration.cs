@@ -1,0 +1,7 @@
+namespace SendDataAgent.Configurations.Interfaces
+{
+    public interface IFileSystemConfiguration
+    {
+        string ArmazenamentoDeArquivos { get; }
+    }
+}

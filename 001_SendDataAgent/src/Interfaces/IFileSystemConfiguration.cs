@@ -1,0 +1,5 @@
+namespace SendDataAgent.Interfaces;
+public interface IFileSystemConfiguration
+{
+    string ArmazenamentoDeArquivos { get; }
+}

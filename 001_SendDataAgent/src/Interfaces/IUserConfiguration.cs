@@ -1,0 +1,9 @@
+namespace SendDataAgent.Interfaces;
+
+public interface IUserConfiguration
+{
+    string Token { get; set; }
+    string CompanyToken { get; set; }
+
+    int CompanyId { get; set; }
+}

@@ -1,0 +1,7 @@
+namespace SendDataAgent.Services.Cryptography;
+
+public interface ICryptographyService
+{
+    string decryptFromMD5(string seed, string sourceText);
+    string encryptToMD5(string seed, string sourceText);
+}

@@ -1,0 +1,8 @@
+namespace SendDataAgent.Services.DataBaseProccesing;
+
+using System.Threading.Tasks;
+
+public interface IDatabaseProcessingService
+{
+    Task Execute(DatabaseExecutionParams dataBaseExecutionParams);
+}

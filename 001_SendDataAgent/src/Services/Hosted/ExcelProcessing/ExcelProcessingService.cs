@@ -1,0 +1,6 @@
+namespace SendDataAgent.Services.Hosted.ExcelProcessing
+{
+    public partial class ExcelProcessingService : IExcelProcessingService
+    {
+    }
+}
