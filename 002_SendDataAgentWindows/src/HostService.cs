@@ -141,7 +141,7 @@ namespace SendDataAgent.Windows
                    {
                        q.SchedulerId = "QuartzSchedulerWindows";
                        q.SchedulerName = "QuartzSchedulerWindows";
-                       q.UseMicrosoftDependencyInjectionScopedJobFactory(options =>
+                       q.UseMicrosoftDependencyInjectionJobFactory(options =>
                        {
                            // Jobs must come from the container; a job type that is not registered
                            // fails instead of being built with its default constructor.

@@ -1,6 +1,8 @@
 using Microsoft.Extensions.Configuration;
+using SendDataAgent.Services.Hosted.Cryptography;
 using Serilog;
 using System;
+using System.Reflection;
 
 namespace SendDataAgent.Configurations
 {
@@ -22,6 +24,8 @@ namespace SendDataAgent.Configurations
             VirtualHost = configuration.GetValue<string>("AgentConfiguration:VirtualHost");
             RabbitLocation = configuration.GetValue<string>("AgentConfiguration:RabbitLocation");
             ApiVersion = configuration.GetValue<string>("AgentConfiguration:ApiVersion");
+            GetAgentVersion = () => Assembly.GetEntryAssembly()?.GetName().Version?.ToString();
+            GetFingerPrint = (token) => new CryptographyService().encryptToMD5(token, Environment.MachineName);
 
             // Any missing or empty key stops start-up with an exception instead of failing later
             // at first use.
@@ -42,5 +46,7 @@ namespace SendDataAgent.Configurations
         public string VirtualHost { get; set; }
         public string RabbitLocation { get; set; }
         public string ApiVersion { get; set; }
+        public Func<string> GetAgentVersion { get; set; }
+        public Func<string, string> GetFingerPrint { get; set; }
     }
 }

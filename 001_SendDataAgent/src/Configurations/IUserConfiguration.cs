@@ -3,7 +3,7 @@ namespace SendDataAgent.Configurations
     /// <summary>
     /// Agent identity values. All members are settable.
     /// </summary>
-    public interface IUserConfiguration
+    public interface IUserConfiguration : Interfaces.IUserConfiguration
     {
         string Token { get; set; }
         string CompanyToken { get; set; }

@@ -11,5 +11,6 @@ namespace SendDataAgent.Configurations
         public int Id { get ; set; }
         public string Name { get; set; }
         public string Description { get ; set ; }
+        public int CompanyId { get; set; }
     }
 }

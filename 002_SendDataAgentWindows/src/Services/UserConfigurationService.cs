@@ -1,5 +1,6 @@
 using Newtonsoft.Json;
 using SendDataAgent.Configurations;
+using SendDataAgent.Extensions;
 using SendDataAgent.Windows.Extensions;
 using Serilog;
 using System;

@@ -6,7 +6,7 @@ namespace SendDataAgent.Services.Portal
 {
     public interface IWebRequestService
     {
-        Task<(string, int, bool, string)> WebGetRequestAsync(string MethodUri, CancellationToken cancellationToken = default);
-        Task<(bool, string)> WebPostRequestAsync(string MethodUri, string data, CancellationToken cancellationToken = default);
+        Task<(string response, int statusCode, bool isSuccess, string message)> WebGetRequestAsync(string MethodUri, CancellationToken cancellationToken = default);
+        Task<(bool error, string message)> WebPostRequestAsync(string MethodUri, string data, CancellationToken cancellationToken = default);
     }
 }

@@ -40,8 +40,8 @@ namespace SendDataAgent.Services.Hosted.DatabaseRunner
             DbFactory factory;
        
 
-            // Database type codes: 1 SQL Server, 2 Oracle, 3 PostgreSQL, 4 MySQL, 5 Firebird. Any
-            // other value falls back to SQL Server.
+            // Database type codes: 1 SQL Server, 2 Oracle, 3 PostgreSQL, 4 MySQL, 5 Firebird,
+            // 6 ClickHouse. Any other value falls back to SQL Server.
             switch (request.DbType)
             {
                 case 1:
@@ -58,6 +58,9 @@ namespace SendDataAgent.Services.Hosted.DatabaseRunner
                     break;
                 case 5:
                     factory = new FireBirdDbFactory();
+                    break;
+                case 6:
+                    factory = new ClickhouseFactory();
                     break;
                 default:
                     factory = new SqlServerDbFactory();

@@ -7,7 +7,7 @@ namespace SendDataAgent.Services.Hosted.DatabaseRunner
 {
     public interface IDatabaseRunnerService
     {
-        Task<(bool, string, bool)> RunCommand(
+        Task<(bool Success, string Message, bool haveRows)> RunCommand(
             DatabaseRunnerCommandRequest request, 
             Func<DbDataReader, Task<bool>> OnCommandExecute = null);
     }

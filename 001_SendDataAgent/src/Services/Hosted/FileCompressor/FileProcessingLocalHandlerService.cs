@@ -106,9 +106,9 @@ namespace SendDataAgent.Services.Hosted.FileCompressor
             _logger.Information("inicio do processo de envio de dados para api");
             var fileTransferResult = await _fileTransferService.TransmitFileAsync(zipFile, token);
 
-            if (!fileTransferResult.Success)
+            if (!fileTransferResult.error)
             {
-                return (false, fileTransferResult.Message, null);
+                return (false, fileTransferResult.message, null);
             }
 
 
@@ -118,11 +118,11 @@ namespace SendDataAgent.Services.Hosted.FileCompressor
             // including zero, uses the list overload.
             if (textFile.Count == 1)
             {
-                confirmFileHandlerResult = await _fileProcessingWebHandlerService.ConfirmFileAsync(fileTransferResult.fileHash, jobExecutionId, textFile.First(), token);
+                confirmFileHandlerResult = await _fileProcessingWebHandlerService.ConfirmFileAsync(fileTransferResult.serverfilename, jobExecutionId, textFile.First(), token);
             }
             else
             {
-                confirmFileHandlerResult = await _fileProcessingWebHandlerService.ConfirmFileAsync(fileTransferResult.fileHash, jobExecutionId, textFile, token);
+                confirmFileHandlerResult = await _fileProcessingWebHandlerService.ConfirmFileAsync(fileTransferResult.serverfilename, jobExecutionId, textFile, token);
             }
 
             // A null confirm result falls through and is treated as success.
@@ -132,7 +132,7 @@ namespace SendDataAgent.Services.Hosted.FileCompressor
             }
 
 
-            return (true, null, fileTransferResult.UploadMethod.Value);
+            return (true, null, fileTransferResult.method.Value);
         }
 
 

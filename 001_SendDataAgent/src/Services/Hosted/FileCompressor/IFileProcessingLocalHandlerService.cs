@@ -18,7 +18,7 @@ namespace SendDataAgent.Services.Hosted.FileCompressor
         /// <param name="file"></param>
         /// <param name="token"></param>
         /// <returns></returns>
-        Task<(bool, string, FileInfo, List<string>)> CompressResultSet(FileInfo File, CancellationToken token);
+        Task<(bool Success, string Message, FileInfo ZipFile, List<string> NestedFiles)> CompressResultSet(FileInfo File, CancellationToken token);
         /// <summary>
         /// Retrieves the file storage directory.
         /// </summary>
@@ -31,7 +31,7 @@ namespace SendDataAgent.Services.Hosted.FileCompressor
         /// <param name="token"></param>
         /// <param name="options"></param>
         /// <returns></returns>
-        Task<(bool, string, FileInfo, List<string>)> CompressResultSet(List<FileInfo> files, CancellationToken token, CompressResultSetOptions options);
+        Task<(bool Success, string Message, FileInfo ZipFile, List<string> NestedFiles)> CompressResultSet(List<FileInfo> files, CancellationToken token, CompressResultSetOptions options);
         /// <summary>
         /// Transmit file
         /// </summary>
@@ -40,7 +40,7 @@ namespace SendDataAgent.Services.Hosted.FileCompressor
         /// <param name="textFile"></param>
         /// <param name="token"></param>
         /// <returns></returns>
-        Task<(bool, string, UploadMethodType?)> TransmitFileAndConfirm(string jobExecutionId, FileInfo zipFile, List<string> textFile, CancellationToken token);
+        Task<(bool Success, string Message, UploadMethodType? type)> TransmitFileAndConfirm(string jobExecutionId, FileInfo zipFile, List<string> textFile, CancellationToken token);
         /// <summary>
         /// Transmit file
         /// </summary>
@@ -49,6 +49,6 @@ namespace SendDataAgent.Services.Hosted.FileCompressor
         /// <param name="textFile"></param>
         /// <param name="token"></param>
         /// <returns></returns>
-        Task<(bool, string, UploadMethodType?)> TransmitFileAndConfirm(string jobExecutionId, FileInfo zipFile, FileInfo textFile, CancellationToken token);
+        Task<(bool Success, string Message, UploadMethodType? type)> TransmitFileAndConfirm(string jobExecutionId, FileInfo zipFile, FileInfo textFile, CancellationToken token);
     }
 }

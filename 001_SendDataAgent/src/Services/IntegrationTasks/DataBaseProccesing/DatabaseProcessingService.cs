@@ -269,13 +269,13 @@ namespace SendDataAgent.Services.IntegrationTasks.DataBaseProccesing
 
                 var result = await _fileProcessingLocalHandlerService.CompressResultSet(resultSetFileLocation, _executionParameters.CancellationToken);
 
-                if (result.Sucess)
+                if (result.Success)
                 {
-                    await _signalrConnectionClient.SendStatus(_createLog($"Compressão dos dados finalizada ({result.ProcessedFile.Length.ToHumanSize()})"));
+                    await _signalrConnectionClient.SendStatus(_createLog($"Compressão dos dados finalizada ({result.ZipFile.Length.ToHumanSize()})"));
 
-                    return result.ProcessedFile;
+                    return result.ZipFile;
                 }
-                else throw new IntegrationTaskProcessingException($"Não foi possivel comprimir os dados - tarefa {_executionParameters.JobExecutionRequest.JobId} - execução {_executionParameters.JobExecutionRequest.JobExecution} {result.ErrorMessage}");
+                else throw new IntegrationTaskProcessingException($"Não foi possivel comprimir os dados - tarefa {_executionParameters.JobExecutionRequest.JobId} - execução {_executionParameters.JobExecutionRequest.JobExecution} {result.Message}");
             }
             catch (Exception ex)
             {

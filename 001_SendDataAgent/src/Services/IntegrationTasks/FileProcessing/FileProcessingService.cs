@@ -11,6 +11,7 @@ using CsvHelper.Configuration;
 using OfficeOpenXml;
 using SendDataAgent.Exceptions;
 using SendDataAgent.Extensions;
+using SendDataAgent.Services.Hosted.CsvRunner;
 using SendDataAgent.Services.Hosted.ExcelProcessing;
 using SendDataAgent.Services.Hosted.FileCompressor;
 using SendDataAgent.Services.Hosted.FileCompressor.Dto;
@@ -26,6 +27,7 @@ namespace SendDataAgent.Services.IntegrationTasks.FileProcessing
     public class FileProcessingService : IFileProcessingService
     {
         private readonly IExcelProcessingService _excelProcessingService;
+        private readonly ICsvRunnerService _csvRunnerService;
         private readonly IFileProcessingWebHandlerService _fileProcessingWebHandlerService;
         private readonly IFileProcessingLocalHandlerService _fileProcessingLocalHandlerService;
         private readonly ISignalrConnectionClient _signalrConnectionClient;
@@ -33,13 +35,14 @@ namespace SendDataAgent.Services.IntegrationTasks.FileProcessing
 
         private FileExecutionParams _executionParameters;
 
-        public FileProcessingService(IExcelProcessingService excelProcessingService, IFileProcessingWebHandlerService fileProcessingWebHandlerService, IFileProcessingLocalHandlerService fileProcessingLocalHandlerService, ISignalrConnectionClient signalrConnectionClient, ILogger logger)
+        public FileProcessingService(IExcelProcessingService excelProcessingService, IFileProcessingWebHandlerService fileProcessingWebHandlerService, IFileProcessingLocalHandlerService fileProcessingLocalHandlerService, ISignalrConnectionClient signalrConnectionClient, ILogger logger, ICsvRunnerService csvRunnerService)
         {
             _excelProcessingService = excelProcessingService;
             _fileProcessingWebHandlerService = fileProcessingWebHandlerService;
             _fileProcessingLocalHandlerService = fileProcessingLocalHandlerService;
             _signalrConnectionClient = signalrConnectionClient;
             _logger = logger;
+            _csvRunnerService = csvRunnerService;
         }
 
         public async Task Execute(FileExecutionParams request)
@@ -149,12 +152,20 @@ namespace SendDataAgent.Services.IntegrationTasks.FileProcessing
             switch (type)
             {
                 case (int)JobExcutionFileType.Excel:
-                    result = _readExcelFilesAndConvertToCsv(files, tabMask);
+                    result = new List<FileInfo>();
+                    foreach (var file in files)
+                    {
+                        var (excelSuccess, excelMessage, csvFile) = await _excelProcessingService.ReadFile(file.FullName, tabMask);
+                        if (!excelSuccess)
+                            throw new IntegrationTaskProcessingException(excelMessage);
+                        if (csvFile != null)
+                            result.Add(csvFile);
+                    }
                     generateFileNames = false; // Excel Files will already have names
                     deleteFilesAfterCompression = true;
                     break;
                 case (int)JobExcutionFileType.Csv:
-                    (result, deleteFilesAfterCompression) = _readCsvFiles(files);
+                    (result, deleteFilesAfterCompression) = _csvRunnerService.ReadCsvFiles(files, _executionParameters.JobExecutionRequest.Encoding);
                     generateFileNames = true; // CSV Files will not have names, we must generate something
                     break;
                 default:
@@ -176,44 +187,6 @@ namespace SendDataAgent.Services.IntegrationTasks.FileProcessing
         }
 
 
-        private (List<FileInfo>, bool) _readCsvFiles(List<FileInfo> files)
-        {
-            List<FileInfo> result = new List<FileInfo>();
-
-            var binaryFilesNames = files.Where(x => x.IsBinary(IsBinaryChecking.Text)).Select(x => x.Name).ToList();
-            if (binaryFilesNames.Any())
-            {
-                throw new System.Exception("Foram Detectados arquivos em um formato não suportado na leitura de CSV, os arquivos " + string.Join(", ", binaryFilesNames) + " foi indentificado como binario");
-            }
-
-            if (_executionParameters.JobExecutionRequest.Encoding == EncodingType.Default || _executionParameters.JobExecutionRequest.Encoding == EncodingType.UTF8)
-            {
-                return (files, false);
-            }
-
-            var inputEncoding = _getSystemEncoding(_executionParameters.JobExecutionRequest.Encoding);
-
-            foreach (FileInfo file in files)
-            {
-                string fileTempPath = file.Directory.FullName + "/" + file.Name + $"_converted" + file.Extension;
-                using (StreamReader inputStream = new StreamReader(file.FullName, inputEncoding))
-                {
-                    using (StreamWriter outputStream = new StreamWriter(fileTempPath, false, Encoding.UTF8))
-                    {
-                        char[] buffer = new char[4096];
-                        int bytesRead = 0;
-                        while ((bytesRead = inputStream.Read(buffer, 0, buffer.Length)) != 0)
-                        {
-                            outputStream.Write(buffer, 0, bytesRead);
-                        }
-                    }
-                }
-                result.Add(new FileInfo(fileTempPath));
-            }
-
-            return (result, true);
-        }
-
         private async Task _handleCloseProcess()
         {
             var (sucess, message) = await _fileProcessingWebHandlerService.CloseSendAgentProcessAsync(_executionParameters.JobExecutionRequest.JobExecution, _executionParameters.CancellationToken);
@@ -223,23 +196,6 @@ namespace SendDataAgent.Services.IntegrationTasks.FileProcessing
             }
         }
 
-        private Encoding _getSystemEncoding(EncodingType encodingType)
-        {
-            switch (encodingType)
-            {
-                case EncodingType.ASCII:
-                    break;
-                case EncodingType.UTF8:
-                    break;
-                case EncodingType.UCS2:
-                    return Encoding.UTF32;
-                case EncodingType.UTF8_BIN:
-                    break;
-                default:
-                    break;
-            }
-            return Encoding.UTF8;
-        }
         private void CheckAndLogCancelation()
         {
             string message = $"Requisitado o cancelamento da tarefa";
@@ -250,72 +206,6 @@ namespace SendDataAgent.Services.IntegrationTasks.FileProcessing
             }
         }
 
-        private DataTable _getFileDataTable(FileInfo internalFilePath, string tabMask)
-        {
-            using (ExcelPackage excelPackage = new ExcelPackage(internalFilePath))
-            {
-                return _excelPackageToDataTable(excelPackage);
-            }
-        }
-
-        private List<FileInfo> _readExcelFilesAndConvertToCsv(List<FileInfo> files, string tabMask)
-        {
-            List<FileInfo> result = new List<FileInfo>();
-
-            foreach (FileInfo file in files)
-            {
-                DataTable dataTablesFound = _getFileDataTable(file, tabMask);
-                var csvOutputFile = _generateCsvFromDatatable(dataTablesFound);
-                if (csvOutputFile != null)
-                {
-                    result.Add(csvOutputFile);
-                }
-            }
-
-            return result;
-        }
-
-        private FileInfo _generateCsvFromDatatable(DataTable dataTable)
-        {
-            if (dataTable.Rows.Count == 0 || dataTable.Columns.Count == 0)
-            {
-                return null;
-            }
-            var path = string.Format("{0}/{1}.txt", _fileProcessingLocalHandlerService.GetFileStorageDirectory(), System.Guid.NewGuid());
-            if (!Directory.Exists(_fileProcessingLocalHandlerService.GetFileStorageDirectory()))
-            {
-                Directory.CreateDirectory(_fileProcessingLocalHandlerService.GetFileStorageDirectory());
-            }
-
-            using (StreamWriter streamWriter = File.CreateText(path))
-            {
-                var config = new CsvConfiguration(new CultureInfo("pt-BR"))
-                {
-                    Delimiter = "|",
-                };
-
-                CsvWriter csvWriter = new CsvWriter(streamWriter, config);
-
-                for (int i = 0; i < dataTable.Columns.Count; i++)
-                {
-                    csvWriter.WriteField(dataTable.Columns[i].ColumnName);
-                }
-                csvWriter.NextRecord();
-
-                foreach (DataRow row in dataTable.Rows)
-                {
-                    foreach (DataColumn dataColumn in dataTable.Columns)
-                    {
-                        csvWriter.WriteField(row[dataColumn]);
-                        if (_executionParameters.CancellationToken.IsCancellationRequested)
-                            break;
-                    }
-                    csvWriter.NextRecord();
-                }
-            }
-            return new FileInfo(path);
-        }
-
         private SendDataAgentAttemptLog _createLog(string msg)
         {
             return new SendDataAgentAttemptLog
@@ -323,61 +213,6 @@ namespace SendDataAgent.Services.IntegrationTasks.FileProcessing
                 JobExecutionId = _executionParameters.JobExecutionRequest.JobExecution,
                 AgentLogText = msg
             };
-        }
-
-        private static DataTable _excelPackageToDataTable(ExcelPackage excelPackage)
-        {
-            var result = new DataTable();
-
-            if (excelPackage.Workbook.Worksheets.Count == 0)
-            {
-                throw new System.Exception("A planilha informada, foi encontrada porem esta vazia.");
-            }
-
-            ExcelWorksheet firstWorkSheet = excelPackage.Workbook.Worksheets.First();
-
-            if (firstWorkSheet.Dimension == null)
-            {
-                return result;
-            }
-
-            List<string> headers = new List<string>();
-            int cellCounter = 1;
-            foreach (var firstRowCell in firstWorkSheet.Cells[1, 1, 1, firstWorkSheet.Dimension.End.Column])
-            {
-                string columnName = firstRowCell.Text.Trim();
-                if (firstRowCell.Start.Column != cellCounter)
-                {
-                    headers.Add($"Header_{cellCounter}");
-                    result.Columns.Add($"Header_{cellCounter}");
-                    cellCounter++;
-                }
-
-                headers.Add(columnName);
-
-                var duplicates = headers.Count(x => x.Equals(columnName));
-                if (duplicates > 1)
-                {
-                    columnName = $"{columnName}_{duplicates}";
-                }
-
-                result.Columns.Add(columnName);
-                cellCounter++;
-            }
-
-            for (var rowsStartCounter = 2; rowsStartCounter <= firstWorkSheet.Dimension.End.Row; rowsStartCounter++)
-            {
-                ExcelRange wsRow = firstWorkSheet.Cells[rowsStartCounter, 1, rowsStartCounter, firstWorkSheet.Dimension.End.Column];
-                DataRow dataRow = result.NewRow();
-                foreach (var cell in wsRow)
-                {
-                    dataRow[cell.Start.Column - 1] = cell.Text;
-                }
-
-                result.Rows.Add(dataRow);
-            }
-
-            return result;
         }
 
         private void _markFileAsArchived(FileInfo file)

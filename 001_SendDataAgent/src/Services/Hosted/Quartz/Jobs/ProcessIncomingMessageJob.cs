@@ -33,12 +33,12 @@ namespace SendDataAgent.Services.Hosted.Quartz.Jobs
 
             // Status goes back to the portal only on success. A failed result sends nothing from
             // here.
-            if (result.Success)
+            if (result.errorresult)
             {
                 await _signalrConnectionClient.SendStatus(new SendDataAgentAttemptLog()
                 {
-                    JobExecutionId = result.JobExecutionRequest.JobExecution,
-                    AgentLogText = $"Nova tarefa {result.JobExecutionRequest.JobId} recebida pelo agente, iniciando processamento"
+                    JobExecutionId = result.jobexecution.JobExecution,
+                    AgentLogText = $"Nova tarefa {result.jobexecution.JobId} recebida pelo agente, iniciando processamento"
                 });
             }
         }

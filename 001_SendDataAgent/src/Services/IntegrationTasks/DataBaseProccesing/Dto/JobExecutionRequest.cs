@@ -13,9 +13,15 @@ namespace SendDataAgent.Services.IntegrationTasks.DataBaseProccesing.Dto
 
         public enum EncodingType
         {
-            None = 0,
+            DEFAULT = 0,
             UTF8 = 1,
             UCS2 = 2
+        }
+
+        public enum JobExcutionFileType
+        {
+            Excel = 1,
+            Csv = 2
         }
 
         public int JobId { get; set; }

@@ -1,5 +1,6 @@
 using Newtonsoft.Json;
 using Quartz;
+using Serilog;
 using System;
 using System.Threading.Tasks;
 
@@ -11,6 +12,13 @@ namespace SendDataAgent.Services.Hosted.Quartz.Jobs.Abstract
     /// </summary>
     public abstract class AbastractJobBase : IJob
     {
+        protected readonly ILogger _baseLogger;
+
+        protected AbastractJobBase(ILogger logger)
+        {
+            _baseLogger = logger;
+        }
+
         public async Task Execute(IJobExecutionContext context)
         {
             try
