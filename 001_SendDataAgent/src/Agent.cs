@@ -94,9 +94,8 @@ namespace SendDataAgent
             if (_host == null)
                 return;
             _logger.Information("Parando o agente");
+            // Not disposed: Quartz keeps the host's logger factory for the rest of the process.
             await _host.StopAsync(cancellationToken);
-            _host.Dispose();
-            _host = null;
         }
     }
 }

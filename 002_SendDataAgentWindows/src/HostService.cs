@@ -8,6 +8,7 @@ using SendDataAgent.Windows.Hosted.Services;
 using SendDataAgent.Windows.Hosted.Services.Quartz;
 using SendDataAgent.Windows.Hosted.Services.Quartz.Jobs;
 using SendDataAgent.Windows.Services;
+using SendDataAgent.Windows.Services.Hosted.Quartz.Jobs;
 using SendDataAgent.Windows.Services.WindowsServices;
 using Serilog;
 using System;
@@ -151,6 +152,12 @@ namespace SendDataAgent.Windows
                            options.CreateScope = true;
                        });
                        AutoUpdateService.RegisterUpdateJobs(q);
+                       var clearJobKey = new JobKey(name: "JobClearOldLogFiles", group: "HealthMaintenance");
+                       q.AddJob<ClearOldLogFiles>(j => j.StoreDurably().WithIdentity(clearJobKey)
+                           .WithDescription("Tarefa de limpeza dos arquivos antigos ao lado do executável"));
+                       q.AddTrigger(t => t.WithIdentity("TriggerClearOldLogFiles").ForJob(clearJobKey)
+                           .StartAt(DateTimeOffset.Now.AddMinutes(3))
+                           .WithSimpleSchedule(x => x.WithInterval(TimeSpan.FromDays(1)).RepeatForever()));
                        // Listener matches every group, so every job gets start and failure
                        // logging.
                        q.AddJobListener<JobListener>(GroupMatcher<JobKey>.AnyGroup());
@@ -164,6 +171,7 @@ namespace SendDataAgent.Windows
                    );
 
                    services.AddTransient<AutoUpdateWindowsServiceJob>();
+                   services.AddTransient<ClearOldLogFiles>();
 
                    // Singleton keeps one updater backend, and its event subscriptions, for the
                    // life of the host.

@@ -1,4 +1,5 @@
 using Microsoft.Extensions.Hosting;
+using SendDataAgent.Windows.Services;
 using Serilog;
 using System;
 using System.Threading;
@@ -11,10 +12,12 @@ namespace SendDataAgent.Windows.Hosted.Services
         private readonly Agent _agent;
         private readonly ILogger _logger;
 
-        public SendDataAgentService(ILogger logger, Agent agent)
+        public SendDataAgentService(ILogger logger, Agent agent, AutoUpdateService autoUpdateService)
         {
             _agent = agent;
             _logger = logger;
+            // The hub's NewVersionAvailable starts an update check at once.
+            _agent.NewApplicationAvailable += (sender, e) => autoUpdateService.CheckForUpdates();
         }
 
         /// <summary>
