@@ -10,7 +10,7 @@ DB_NAME="${AGENT_TEST_DB_NAME:-agentdb}"
 
 if ! command -v pg_lsclusters >/dev/null || ! command -v mariadbd >/dev/null; then
   apt-get update -qq
-  apt-get install -y -qq postgresql mariadb-server >/dev/null
+  DEBIAN_FRONTEND=noninteractive apt-get install -y -qq postgresql mariadb-server >/dev/null
 fi
 
 service postgresql start >/dev/null

@@ -134,18 +134,6 @@ app.MapMethods("api/FileManagerChunked/{id}", new[] { "PATCH" }, async (string i
     return Results.NoContent();
 });
 
-app.MapMethods("api/FileManagerChunked/{id}", new[] { "HEAD" }, (string id, HttpContext ctx) =>
-{
-    ctx.Response.Headers["Tus-Resumable"] = "1.0.0";
-    ctx.Response.Headers["Cache-Control"] = "no-store";
-    TusUpload u;
-    lock (store.TusUploads) store.TusUploads.TryGetValue(id, out u);
-    if (u == null) return Results.NotFound();
-    ctx.Response.Headers["Upload-Offset"] = u.Offset.ToString();
-    ctx.Response.Headers["Upload-Length"] = u.Length.ToString();
-    return Results.Ok();
-});
-
 // Form upload (fallback)
 app.MapPost("api/FileManager", async (HttpRequest r) =>
 {

@@ -22,12 +22,11 @@ public class Store
     static readonly string[] Kinds =
     {
         "logs", "remoteCommandLogs", "configurationRequests", "machineChecks", "begins", "closes",
-        "closesNoFile", "confirms", "confirmBatches", "uploads", "disconnects"
+        "closesNoFile", "confirms", "confirmBatches", "uploads"
     };
 
     readonly object gate = new();
     readonly Dictionary<string, string> connected = new();
-    readonly List<string> everConnected = new();
     readonly Dictionary<string, List<object>> lists = Kinds.ToDictionary(k => k, k => new List<object>());
 
     public readonly Dictionary<string, string> Commands = new();
@@ -36,15 +35,12 @@ public class Store
 
     public void Connect(string connectionId, string token)
     {
-        lock (gate) { connected[connectionId] = token; everConnected.Add(token); }
+        lock (gate) connected[connectionId] = token;
     }
 
     public void Disconnect(string connectionId)
     {
-        lock (gate)
-        {
-            if (connected.Remove(connectionId, out var token)) lists["disconnects"].Add(token);
-        }
+        lock (gate) connected.Remove(connectionId);
     }
 
     public int ConnectedCount { get { lock (gate) return connected.Count; } }
@@ -60,8 +56,7 @@ public class Store
         {
             var result = new Dictionary<string, object>
             {
-                ["connectedAgents"] = connected.Values.ToList(),
-                ["everConnectedAgents"] = everConnected.ToList()
+                ["connectedAgents"] = connected.Values.ToList()
             };
             foreach (var kv in lists) result[kv.Key] = kv.Value.ToList();
             return result;
@@ -71,10 +66,6 @@ public class Store
     public void Clear()
     {
         lock (gate)
-        {
-            everConnected.Clear();
-            everConnected.AddRange(connected.Values);
             foreach (var l in lists.Values) l.Clear();
-        }
     }
 }
