@@ -17,12 +17,10 @@ namespace Devart.Data.MySql
 
     public class MySqlConnectionStringBuilder : DbConnectionStringBuilder
     {
-        public string Server { get => Get("Server"); set => this["Server"] = value; }
-        public string Database { get => Get("Database"); set => this["Database"] = value; }
-        public string UserId { get => Get("User ID"); set => this["User ID"] = value; }
-        public string Password { get => Get("Password"); set => this["Password"] = value; }
-        public int Port { get => int.TryParse(Get("Port"), out var p) ? p : 0; set => this["Port"] = value; }
-
-        private string Get(string key) => TryGetValue(key, out var v) ? v?.ToString() : null;
+        public string Server { set => this["Server"] = value; }
+        public string Database { set => this["Database"] = value; }
+        public string UserId { set => this["User ID"] = value; }
+        public string Password { set => this["Password"] = value; }
+        public int Port { set => this["Port"] = value; }
     }
 }

@@ -17,18 +17,15 @@ namespace Devart.Data.PostgreSql
 
     public class PgSqlConnectionStringBuilder : DbConnectionStringBuilder
     {
-        public string Host { get => Get("Host"); set => this["Host"] = value; }
-        public string Database { get => Get("Database"); set => this["Database"] = value; }
-        public string UserId { get => Get("Username"); set => this["Username"] = value; }
-        public string Password { get => Get("Password"); set => this["Password"] = value; }
+        public string Host { set => this["Host"] = value; }
+        public string Database { set => this["Database"] = value; }
+        public string UserId { set => this["Username"] = value; }
+        public string Password { set => this["Password"] = value; }
 
         /// <summary>0 or less leaves the key out, so Npgsql uses its default port.</summary>
         public int Port
         {
-            get => int.TryParse(Get("Port"), out var p) ? p : 0;
             set { if (value > 0) this["Port"] = value; else Remove("Port"); }
         }
-
-        private string Get(string key) => TryGetValue(key, out var v) ? v?.ToString() : null;
     }
 }

@@ -15,12 +15,11 @@ public sealed class AgentRun : IAsyncDisposable, ILogEventSink
     private readonly List<string> _log = new();
 
     public Agent Agent { get; }
-    public AgentConfiguration Configuration { get; }
 
     private AgentRun(string portalUrl, string agentToken)
     {
         var logger = new LoggerConfiguration().MinimumLevel.Debug().WriteTo.Sink(this).CreateLogger();
-        Configuration = new AgentConfiguration(logger, new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string>
+        var configuration = new AgentConfiguration(logger, new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string>
         {
             ["AgentConfiguration:EnderecoWebApiPortal"] = portalUrl,
             ["AgentConfiguration:ArmazenamentoDeArquivos"] = "ArquivosTeste",
@@ -29,7 +28,7 @@ public sealed class AgentRun : IAsyncDisposable, ILogEventSink
             ["AgentConfiguration:ApiVersion"] = "2.0",
         }).Build());
         var user = new UserConfiguration { Token = agentToken, CompanyToken = PortalStandIn.CompanyToken, CompanyId = PortalStandIn.CompanyId, Name = "teste" };
-        Agent = new Agent(logger, Configuration, user);
+        Agent = new Agent(logger, configuration, user);
     }
 
     public static async Task<AgentRun> Start(string portalUrl, string agentToken = PortalStandIn.AgentToken)
