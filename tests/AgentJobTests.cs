@@ -126,13 +126,18 @@ public class AgentJobTests
 
         PortalStandIn.Until(() => Logs(id).Any(l => (bool)l!["isError"]!), () => "no error status arrived\n" + run.Log);
         Assert.Contains("horario agendado ja ter passado", (string)Logs(id).First(l => (bool)l!["isError"]!)!["agentLogText"]!);
+        Thread.Sleep(3000);
+        Assert.Empty(Received("uploads"));
+        Assert.False(Closed("closes", id));
     }
 
-    [Fact]
-    public async Task Refused_tus_upload_falls_back_to_the_form_upload()
+    [Theory]
+    [InlineData("create")]
+    [InlineData("upload")]
+    public async Task Refused_tus_upload_falls_back_to_the_form_upload(string refusedStep)
     {
         CreateItems(TestDatabases.PostgreSql, "agent_items");
-        _portal.TusFail(true);
+        _portal.TusFail(refusedStep);
         await using var run = await StartConnected();
         var id = $"form-{Guid.NewGuid():N}";
 

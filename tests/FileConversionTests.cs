@@ -82,6 +82,7 @@ public class FileConversionTests
             sheet.Cells["A2"].Value = 1;
             sheet.Cells["C2"].Value = "ana";
             sheet.Cells["D2"].Value = 2;
+            sheet.Cells["E2"].Value = "sem cabeçalho";
             package.SaveAs(workbook);
         }
         var notExcel = Path.Combine(folder, "texto.xlsx");
@@ -92,7 +93,7 @@ public class FileConversionTests
         var (badSuccess, badMessage, badFile) = await excel.ReadFile(notExcel, "*");
 
         Assert.True(success);
-        Assert.Equal("Id|Header_2|Nome|Id_2\r\n1||ana|2\r\n", File.ReadAllText(file.FullName));
+        Assert.Equal("Id|Header_2|Nome|Id_2|Header_5\r\n1||ana|2|sem cabeçalho\r\n", File.ReadAllText(file.FullName));
         Assert.False(badSuccess);
         Assert.Contains("texto.xlsx", badMessage);
         Assert.Null(badFile);

@@ -92,6 +92,7 @@ void CompleteTus(TusUpload u)
 
 app.MapPost("api/FileManagerChunked", (HttpContext ctx) =>
 {
+    if (store.TusFail == "create") return Results.Text("Upload failure switched on", statusCode: 500);
     var h = ctx.Request.Headers;
     long.TryParse(h["Upload-Length"].ToString(), out var length);
     var id = Guid.NewGuid().ToString("N");
@@ -114,7 +115,7 @@ app.MapPost("api/FileManagerChunked", (HttpContext ctx) =>
 app.MapMethods("api/FileManagerChunked/{id}", new[] { "PATCH" }, async (string id, HttpContext ctx) =>
 {
     ctx.Response.Headers["Tus-Resumable"] = "1.0.0";
-    if (store.TusFail) return Results.Text("Upload failure switched on", statusCode: 500);
+    if (store.TusFail == "upload") return Results.Text("Upload failure switched on", statusCode: 500);
     TusUpload u;
     lock (store.TusUploads) store.TusUploads.TryGetValue(id, out u);
     if (u == null) return Results.NotFound();
@@ -180,10 +181,10 @@ app.MapPut("control/commands/{id}", async (string id, HttpRequest r) =>
     return Results.Ok();
 });
 
-app.MapPost("control/tus-fail/{on:bool}", (bool on) =>
+app.MapPost("control/tus-fail/{step}", (string step) =>
 {
-    store.TusFail = on;
-    return Results.Ok(on);
+    store.TusFail = step;
+    return Results.Ok(step);
 });
 
 app.MapGet("control/received", () => Results.Json(store.Snapshot()));

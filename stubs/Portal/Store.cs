@@ -31,7 +31,7 @@ public class Store
 
     public readonly Dictionary<string, string> Commands = new();
     public readonly Dictionary<string, TusUpload> TusUploads = new();
-    public volatile bool TusFail;
+    public volatile string TusFail = "off";
 
     public void Connect(string connectionId, string token)
     {

@@ -65,10 +65,10 @@ public sealed class PortalStandIn : IDisposable
     public void Reset()
     {
         _http.DeleteAsync("control/received").Wait();
-        _http.PostAsync("control/tus-fail/false", null).Wait();
+        _http.PostAsync("control/tus-fail/off", null).Wait();
     }
 
-    public void TusFail(bool on) => _http.PostAsync($"control/tus-fail/{on}", null).Result.EnsureSuccessStatusCode();
+    public void TusFail(string step) => _http.PostAsync($"control/tus-fail/{step}", null).Result.EnsureSuccessStatusCode();
 
     public void Send(string method, string argument = null) =>
         _http.PostAsync($"control/send/{method}", new StringContent(argument ?? "", Encoding.UTF8, "text/plain")).Result.EnsureSuccessStatusCode();

@@ -100,7 +100,7 @@ namespace SendDataAgent.Windows.Services
                     _logger.Error("serviço nenhum nome de serviço encontrado, esta instalado?");
                     return;
                 }
-                ServiceController serviceController = new ServiceController(serviceName);
+                using ServiceController serviceController = new ServiceController(serviceName);
                 if (serviceController.Instalado(serviceName))
                 {
                     action.Invoke(serviceController);

@@ -213,9 +213,7 @@ namespace SendDataAgent.Services.DataBaseProccesing
                         newp.ParameterName = param.Key;
                         newp.Value = param.Value;
                         _comand.Parameters.Add(newp);
-                        // newp.Value.ToString() throws on a null parameter value. That error is
-                        // outside the try blocks below, so it is not wrapped in their messages.
-                        _logger.Debug($"Adicionado Variável de nome {newp.ParameterName} de tipo:" + newp.DbType.ToString() + " com Valor:" + newp.Value.ToString() + ".");
+                        _logger.Debug($"Adicionado Variável de nome {newp.ParameterName} de tipo:" + newp.DbType.ToString() + " com Valor:" + newp.Value?.ToString() + ".");
                     }
                 }
 

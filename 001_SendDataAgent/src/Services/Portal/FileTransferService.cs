@@ -80,13 +80,11 @@ public class FileTransferService: IFileTransferService
     // This value is passed as the chunk size argument of UploadAsync.
     var chunks = 5;
 
-    // CreateAsync runs outside the try, so an exception here leaves TransmitFileAsync instead of
-    // leading to the form upload.
-    string fileUrl = await client.CreateAsync(endpoint, file, metadata.ToArray());
-    _logger.Information("fileUrl gerado {fileurl}",fileUrl);
-    
     try
     {
+      string fileUrl = await client.CreateAsync(endpoint, file, metadata.ToArray());
+      _logger.Information("fileUrl gerado {fileurl}",fileUrl);
+
       using (var filestream = System.IO.File.Open(file.FullName, FileMode.Open))
       {        
         var uploadOperation = client.UploadAsync(fileUrl, filestream, chunks, cancellationToken);

@@ -39,7 +39,7 @@ public class MessageProcessingService : IMessageProcessingService
   /// </summary>
   public async Task<(bool errorresult, JobExecutionRequest? jobexecution)> ProcessIncomingMessage(string message, CancellationToken cancellationToken)
   {
-    var (error, messageerror) = await CheckMachineToken();
+    var (error, messageerror) = await CheckMachineToken(cancellationToken);
     // CheckMachineToken returns true on success. False means the machine was refused or the check
     // itself failed.
     if (!error)
@@ -48,7 +48,15 @@ public class MessageProcessingService : IMessageProcessingService
       return (false, null);
     }
     
-    JobExecutionRequest? jobExecutionResponse = Newtonsoft.Json.JsonConvert.DeserializeObject<JobExecutionRequest>(message);
+    JobExecutionRequest? jobExecutionResponse = null;
+    try
+    {
+      jobExecutionResponse = Newtonsoft.Json.JsonConvert.DeserializeObject<JobExecutionRequest>(message);
+    }
+    catch (Newtonsoft.Json.JsonException)
+    {
+      // Left null, so the message is discarded below.
+    }
     if (jobExecutionResponse != null && jobExecutionResponse.JobExecution != null)
     {
       // This is the last cancellation point before the portal is told the job is starting.

@@ -74,11 +74,10 @@ public class ExcelRunnerService : IExcelRunnerService
                 foreach (DataColumn dataColumn in dataTable.Columns)
                 {
                     csvWriter.WriteField(dataRow[dataColumn]);
-                    // Cancellation only stops the current row's columns; the loop still ends the
-                    // record and moves to the next row.
+                    // Cancellation stops the export; the partial file is not returned.
                     if (cancellationToken.IsCancellationRequested)
                     {
-                        break;
+                        throw new OperationCanceledException(cancellationToken);
                     }
                 }
                 csvWriter.NextRecord();
@@ -136,10 +135,22 @@ public class ExcelRunnerService : IExcelRunnerService
             {
                 columnName += "_" + count;
             }
+            // DataTable names ignore case, and a header may already hold a generated name.
+            while (tableData.Columns.Contains(columnName))
+            {
+                columnName = cell.Text.Trim() + "_" + ++count;
+            }
             
             tableData.Columns.Add(columnName);
             openRow++;
             
+        }
+
+        // Data columns after the last header cell get placeholder names too.
+        while (openRow <= worksheet.Dimension.End.Column)
+        {
+            tableData.Columns.Add("Header_" + openRow);
+            openRow++;
         }
 
         // Row 1 is the header, so data starts at row 2, and empty worksheet rows inside the range

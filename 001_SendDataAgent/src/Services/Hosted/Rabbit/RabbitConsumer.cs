@@ -37,7 +37,7 @@ namespace SendDataAgent.Services.Hosted.Rabbit
             _connection._consumeEvent = async (model,ea) =>
             {
                 string message = Encoding.UTF8.GetString(ea.Body.Span);
-                JobExecutionRequest job = JsonConvert.DeserializeObject<JobExecutionRequest>(message);
+                JobExecutionRequest job = null;
 
                 // This stays null only when registering the attempt fails, and that path returns.
                 // So .Value below always has a value.
@@ -47,12 +47,13 @@ namespace SendDataAgent.Services.Hosted.Rabbit
                     // The token comes from the job run that started consuming. After cancellation,
                     // every delivery is nacked and requeued instead of processed.
                     cancellationToken.ThrowIfCancellationRequested();                    
+                    job = JsonConvert.DeserializeObject<JobExecutionRequest>(message);
                     JobExectutionAttempt = await _operations.BeginSendAgentProcessAsync(job.JobExecution, _config.Name);
                 }
                 catch (Exception ex)
                 {
-                    // job can be null when the body is the JSON literal null. The dereference in
-                    // the try then throws, and that message is also requeued.
+                    // job is null when the body is not valid JSON or is the JSON literal null. That
+                    // message is also requeued.
                     _logger.Error(ex, $"Não foi possivel marcar essa tentativa de execução - Cod:[{job?.JobExecution}] Name:[{_config?.Name}]");
                     // multiple=false rejects only this delivery, and requeue=true returns it to
                     // the queue for another agent or retry. Successful deliveries are not acked
@@ -61,7 +62,14 @@ namespace SendDataAgent.Services.Hosted.Rabbit
                     return;
                 }
                 //enviar atualização de status
-                await _operations.SendStatusToEndPointAsync(JobExectutionAttempt.Value, $"Nova tarefa {job.JobId} recebida pelo agente, iniciando processamento");
+                try
+                {
+                    await _operations.SendStatusToEndPointAsync(JobExectutionAttempt.Value, $"Nova tarefa {job.JobId} recebida pelo agente, iniciando processamento");
+                }
+                catch (Exception ex)
+                {
+                    _logger.Error(ex, $"Não foi possivel enviar o status da tentativa de execução - Cod:[{job.JobExecution}]");
+                }
 
                 //acionar a rotina de processamento
                 await _sched.TriggerProcessJob(message, JobExectutionAttempt.Value, ea.DeliveryTag);

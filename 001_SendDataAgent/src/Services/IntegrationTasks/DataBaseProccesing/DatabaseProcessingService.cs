@@ -62,7 +62,8 @@ namespace SendDataAgent.Services.IntegrationTasks.DataBaseProccesing
         {
             _executionParameters = dataBaseExecutionParams;
 
-            await _handleExecutionValidation();
+            if (!await _handleExecutionValidation())
+                return; //fluxo para quando o horario agendado ja passou
 
             CheckAndLogCancelation();
 
@@ -86,7 +87,7 @@ namespace SendDataAgent.Services.IntegrationTasks.DataBaseProccesing
             _logger.Information("fim da operação de leitura de banco.");
         }
 
-        private async Task _handleExecutionValidation()
+        private async Task<bool> _handleExecutionValidation()
         {
 
             try
@@ -104,9 +105,10 @@ namespace SendDataAgent.Services.IntegrationTasks.DataBaseProccesing
                     });
 
                     _logger.Information(mensagem);
+                    return false;
                 }
 
-
+                return true;
             }
             catch (Exception ex)
             {
