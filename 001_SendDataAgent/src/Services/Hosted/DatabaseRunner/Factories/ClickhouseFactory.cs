@@ -19,7 +19,16 @@ public class ClickhouseFactory : DbFactory
         // Only the scheme prefix is removed; any path or port left in the host name is passed on
         // as is.
         var host = connData.HostName.Replace($"{protocol}://", "");
-        return new ClickHouseConnection($"Host={host};Protocol={protocol};Port={connData.ServicePort};Username={connData.User};Password={connData.Password};Database={connData.InitialCatalog}");
+        var builder = new ClickHouseConnectionStringBuilder
+        {
+            Host = host,
+            Protocol = protocol,
+            Port = (ushort)connData.ServicePort,
+            Username = connData.User,
+            Password = connData.Password,
+            Database = connData.InitialCatalog
+        };
+        return new ClickHouseConnection(builder.ConnectionString);
     }
 
     public override DbCommand CreateCommand(string Text)
