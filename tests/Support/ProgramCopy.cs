@@ -19,7 +19,7 @@ public sealed class ProgramCopy
     public ProgramCopy(string portalUrl)
     {
         var configuration = new DirectoryInfo(Path.TrimEndingDirectorySeparator(AppContext.BaseDirectory)).Parent!.Name;
-        var source = Path.Combine(PortalStandIn.RepoRoot(), "002_SendDataAgentWindows", "bin", configuration, "net10.0");
+        var source = Path.Combine(PortalStandIn.RepoRoot(), "SendDataAgent.Windows", "bin", configuration, "net10.0");
         foreach (var file in Directory.GetFiles(source, "*", SearchOption.AllDirectories))
         {
             var target = Path.Combine(App, Path.GetRelativePath(source, file));
