@@ -29,7 +29,7 @@ public class FileProcessingWebHandlerService : IFileProcessingWebHandlerService
   /// Sends one text file name with the server file name. Extension is always ".zip". The result
   /// comes straight from WebPostRequestAsync, so the first element is true when the post succeeded.
   /// </summary>
-  public async Task<(bool error, string message)> ConfirmFileAsync(string ServerFileName, string JobExecutionId, string TxtFile, CancellationToken cancellationToken = default){    
+  public async Task<(bool success, string message)> ConfirmFileAsync(string ServerFileName, string JobExecutionId, string TxtFile, CancellationToken cancellationToken = default){    
     return await _webRequestService.WebPostRequestAsync(MethodUri: "api/SendDataAgentActions/ConfirmFiles", 
       data: Newtonsoft.Json.JsonConvert.SerializeObject(new { JobExecutionId, ServerFileName, Txtfile = TxtFile , Extension = ".zip"}),
       cancellationToken: cancellationToken);
@@ -39,7 +39,7 @@ public class FileProcessingWebHandlerService : IFileProcessingWebHandlerService
   /// Batch form of the same confirmation. It goes to the separate ConfirmFilesBatch endpoint with
   /// the plural property Txtfiles.
   /// </summary>
-  public async Task<(bool error, string message)> ConfirmFileAsync(string ServerFileName, string JobExecutionId, List<string> TxtFiles, CancellationToken cancellationToken = default){    
+  public async Task<(bool success, string message)> ConfirmFileAsync(string ServerFileName, string JobExecutionId, List<string> TxtFiles, CancellationToken cancellationToken = default){    
     return await _webRequestService.WebPostRequestAsync(MethodUri: "api/SendDataAgentActions/ConfirmFilesBatch", 
       data: Newtonsoft.Json.JsonConvert.SerializeObject(new { JobExecutionId, ServerFileName, Txtfiles = TxtFiles , Extension = ".zip"}),
       cancellationToken: cancellationToken);
@@ -49,13 +49,13 @@ public class FileProcessingWebHandlerService : IFileProcessingWebHandlerService
   /// Tells the portal a job execution is starting and sends the agent token. The caller treats a
   /// false first element as a refusal and drops the job.
   /// </summary>
-  public async Task<(bool error, string message)> BeginSendAgentProcessAsync(string JobExecutionId, string AgentToken, CancellationToken cancellationToken = default){
+  public async Task<(bool success, string message)> BeginSendAgentProcessAsync(string JobExecutionId, string AgentToken, CancellationToken cancellationToken = default){
     return await _webRequestService.WebPostRequestAsync(MethodUri: "api/SendDataAgentActions/BeginExecution", 
       data: Newtonsoft.Json.JsonConvert.SerializeObject(new {JobExecutionId, message = "Tentantiva de execução", AgentToken, beginExecution = true }),
       cancellationToken: cancellationToken);    
   }
 
-  public async Task<(bool error, string message)> CloseSendAgentProcessAsync(string JobExecutionId, CancellationToken cancellationToken = default)
+  public async Task<(bool success, string message)> CloseSendAgentProcessAsync(string JobExecutionId, CancellationToken cancellationToken = default)
   {
     // The job id goes inside the path, in parentheses, not in the body. The body is an empty
     // string.
@@ -63,7 +63,7 @@ public class FileProcessingWebHandlerService : IFileProcessingWebHandlerService
       data: "", cancellationToken);    
   }
 
-  public async Task<(bool error, string message)> CloseSendAgentProcessNoFileAsync(string JobExecutionId, CancellationToken cancellationToken = default)
+  public async Task<(bool success, string message)> CloseSendAgentProcessNoFileAsync(string JobExecutionId, CancellationToken cancellationToken = default)
   {
     // Same call as CloseSendAgentProcessAsync, for jobs that produced no file.
     return await _webRequestService.WebPostRequestAsync(MethodUri: $"api/SendDataAgentActions/CloseTransactionNoFile({JobExecutionId})",

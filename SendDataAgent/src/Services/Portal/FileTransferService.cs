@@ -28,7 +28,7 @@ public class FileTransferService: IFileTransferService
   /// Tries a resumable tus upload first, then a form upload. A true first element means the file
   /// reached the server, and serverfilename and method are set. On failure both are null.
   /// </summary>
-  public async Task<(bool error ,string message, string serverfilename, UploadMethodType? method)> TransmitFileAsync(FileInfo file, CancellationToken cancellationToken)
+  public async Task<(bool success, string message, string serverfilename, UploadMethodType? method)> TransmitFileAsync(FileInfo file, CancellationToken cancellationToken)
   {
     var (webPostError, webPostMessage) = await WebPostFileAsync(methodUri: $"api/FileManagerChunked", file: file, cancellationToken);
 

@@ -15,7 +15,7 @@ namespace SendDataAgent.Services.Portal
         /// <param name="AgentToken"></param>
         /// <param name="cancellationToken"></param>
         /// <returns></returns>
-        Task<(bool error, string message)> BeginSendAgentProcessAsync(string JobExecutionId, string AgentToken, CancellationToken cancellationToken = default);
+        Task<(bool success, string message)> BeginSendAgentProcessAsync(string JobExecutionId, string AgentToken, CancellationToken cancellationToken = default);
 
         /// <summary>
         /// Sends the close job execution process to Cosmos Hub.
@@ -23,7 +23,7 @@ namespace SendDataAgent.Services.Portal
         /// <param name="JobExectutionAttempt"></param>
         /// <param name="cancellationToken"></param>
         /// <returns></returns>
-        Task<(bool error, string message)> CloseSendAgentProcessAsync(string JobExectutionAttempt, CancellationToken cancellationToken = default);
+        Task<(bool success, string message)> CloseSendAgentProcessAsync(string JobExectutionAttempt, CancellationToken cancellationToken = default);
 
         /// <summary>
         /// Sends to Cosmos Hub the close job execution process with the file reference on it.
@@ -33,7 +33,7 @@ namespace SendDataAgent.Services.Portal
         /// <param name="TxtFile"></param>
         /// <param name="cancellationToken"></param>
         /// <returns></returns>
-        Task<(bool error, string message)> ConfirmFileAsync(string ServerFileName, string JobExecutionId, string TxtFile, CancellationToken cancellationToken = default);
+        Task<(bool success, string message)> ConfirmFileAsync(string ServerFileName, string JobExecutionId, string TxtFile, CancellationToken cancellationToken = default);
         
         /// <summary>
         /// Sends to Cosmos Hub the close job execution process with the file reference and a list of processed file on Txt file references on it.
@@ -43,13 +43,13 @@ namespace SendDataAgent.Services.Portal
         /// <param name="TxtFiles"></param>
         /// <param name="cancellationToken"></param>
         /// <returns></returns>
-        Task<(bool error, string message)> ConfirmFileAsync(string ServerFileName, string JobExecutionId, System.Collections.Generic.List<string> TxtFiles, CancellationToken cancellationToken = default);
+        Task<(bool success, string message)> ConfirmFileAsync(string ServerFileName, string JobExecutionId, System.Collections.Generic.List<string> TxtFiles, CancellationToken cancellationToken = default);
         /// <summary>
         /// Sends to Cosmos Hub the close job execution process without any file reference on it.
         /// </summary>
         /// <param name="JobExectutionAttempt"></param>
         /// <param name="cancellationToken"></param>
         /// <returns></returns>
-        Task<(bool error, string message)> CloseSendAgentProcessNoFileAsync(string JobExectutionAttempt, CancellationToken cancellationToken = default);
+        Task<(bool success, string message)> CloseSendAgentProcessNoFileAsync(string JobExectutionAttempt, CancellationToken cancellationToken = default);
     }
 }

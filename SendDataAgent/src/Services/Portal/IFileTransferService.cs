@@ -24,6 +24,6 @@ namespace SendDataAgent.Services.Portal
         /// <param name="file"></param>
         /// <param name="cancellationToken"></param>
         /// <returns></returns>
-        Task<(bool error, string message, string serverfilename, UploadMethodType? method)> TransmitFileAsync(FileInfo file, CancellationToken cancellationToken);
+        Task<(bool success, string message, string serverfilename, UploadMethodType? method)> TransmitFileAsync(FileInfo file, CancellationToken cancellationToken);
     }
 }

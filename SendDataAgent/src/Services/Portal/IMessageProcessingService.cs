@@ -15,7 +15,7 @@ namespace SendDataAgent.Services.Portal
         /// <param name="message"></param>
         /// <param name="cancellationToken"></param>
         /// <returns></returns>
-        Task<(bool errorresult, JobExecutionRequest jobexecution)> ProcessIncomingMessage(string message, CancellationToken cancellationToken);
+        Task<(bool success, JobExecutionRequest jobexecution)> ProcessIncomingMessage(string message, CancellationToken cancellationToken);
         Task<(bool success, string message)> CheckMachineToken(CancellationToken cancellationToken = default);
     }
 }

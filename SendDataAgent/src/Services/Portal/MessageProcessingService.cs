@@ -37,14 +37,14 @@ public class MessageProcessingService : IMessageProcessingService
   /// The order is: check the machine, parse the message, tell the portal the job begins, then
   /// trigger the job. Any failure returns false with no job, and the message is not retried here.
   /// </summary>
-  public async Task<(bool errorresult, JobExecutionRequest? jobexecution)> ProcessIncomingMessage(string message, CancellationToken cancellationToken)
+  public async Task<(bool success, JobExecutionRequest? jobexecution)> ProcessIncomingMessage(string message, CancellationToken cancellationToken)
   {
-    var (error, messageerror) = await CheckMachineToken(cancellationToken);
+    var (machineAllowed, machineMessage) = await CheckMachineToken(cancellationToken);
     // CheckMachineToken returns true on success. False means the machine was refused or the check
     // itself failed.
-    if (!error)
+    if (!machineAllowed)
     {
-      _logger.Fatal("Erro Fatal, não foi possivel validar esta máquina - " + messageerror);
+      _logger.Fatal("Erro Fatal, não foi possivel validar esta máquina - " + machineMessage);
       return (false, null);
     }
     
@@ -61,10 +61,10 @@ public class MessageProcessingService : IMessageProcessingService
     {
       // This is the last cancellation point before the portal is told the job is starting.
       cancellationToken.ThrowIfCancellationRequested();
-      var (beginerror, beginmessage) = await _fileProcessingWebHandler.BeginSendAgentProcessAsync(jobExecutionResponse.JobExecution, _userConfiguration.Token, cancellationToken);
-      if (!beginerror)
+      var (beginSuccess, beginMessage) = await _fileProcessingWebHandler.BeginSendAgentProcessAsync(jobExecutionResponse.JobExecution, _userConfiguration.Token, cancellationToken);
+      if (!beginSuccess)
       {
-        _logger.Error("Não foi possivel iniciar o processamento da mensagem recebida, a terefa será cancelada - [INTERNA] - " + beginmessage);
+        _logger.Error("Não foi possivel iniciar o processamento da mensagem recebida, a terefa será cancelada - [INTERNA] - " + beginMessage);
         return (false, null);
       }
     }

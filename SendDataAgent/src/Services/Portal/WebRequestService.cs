@@ -53,7 +53,7 @@ public class WebRequestService : IWebRequestService
   /// A true first element means a success status, and message then holds the response body. False
   /// covers both a non-success status and any exception, with the text in message.
   /// </summary>
-  public async Task<(bool error, string message)> WebPostRequestAsync(string MethodUri, string data, CancellationToken cancellationToken = default)
+  public async Task<(bool success, string message)> WebPostRequestAsync(string MethodUri, string data, CancellationToken cancellationToken = default)
   {
     try
     {

@@ -106,7 +106,7 @@ namespace SendDataAgent.Services.Hosted.FileCompressor
             _logger.Information("inicio do processo de envio de dados para api");
             var fileTransferResult = await _fileTransferService.TransmitFileAsync(zipFile, token);
 
-            if (!fileTransferResult.error)
+            if (!fileTransferResult.success)
             {
                 return (false, fileTransferResult.message, null);
             }

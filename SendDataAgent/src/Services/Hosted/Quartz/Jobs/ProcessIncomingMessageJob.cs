@@ -33,7 +33,7 @@ namespace SendDataAgent.Services.Hosted.Quartz.Jobs
 
             // Status goes back to the portal only on success. A failed result sends nothing from
             // here.
-            if (result.errorresult)
+            if (result.success)
             {
                 await _signalrConnectionClient.SendStatus(new SendDataAgentAttemptLog()
                 {
