@@ -82,8 +82,7 @@ namespace SendDataAgent.Windows.Services
                 serviceController.Parar();
                 // Killing the process after the stop request ends the host even if the stop has
                 // not yet completed.
-                var pro = Process.GetCurrentProcess();
-                pro.Kill();
+                Process.GetCurrentProcess().Kill();
             },
             Action: "Parar");
         }

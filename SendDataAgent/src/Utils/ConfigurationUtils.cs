@@ -20,10 +20,9 @@ namespace SendDataAgent.Utils
 
                 using (var client = new HttpClient())
                 {
-                    string text = version.ToString();
                     client.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", companyToken);
                     client.DefaultRequestHeaders.Add("AgentToken", token);
-                    client.DefaultRequestHeaders.Add("AgentVersion", text);
+                    client.DefaultRequestHeaders.Add("AgentVersion", version.ToString());
 
                     HttpResponseMessage response = client.PostAsync(endPoint, new StringContent(Newtonsoft.Json.JsonConvert.SerializeObject(new
                     {

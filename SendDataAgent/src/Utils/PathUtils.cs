@@ -28,18 +28,18 @@ namespace SendDataAgent.Utils
         }
         public static string CombineWithTrailingSlash(params string[] paths)
         {
-            var cores = new string[paths.Length + 1];
-            paths.CopyTo(cores, 0);
-            cores[cores.Length - 1] = @"//";
-            return cores.Aggregate((_base, _complement) => Combine(_base, _complement));
+            var parts = new string[paths.Length + 1];
+            paths.CopyTo(parts, 0);
+            parts[parts.Length - 1] = @"//";
+            return parts.Aggregate((_base, _complement) => Combine(_base, _complement));
         }
         public static string CombineWithSlashes(params string[] paths)
         {
-            var cores = new string[paths.Length + 2];
-            cores[0] = @"//";
-            paths.CopyTo(cores, 1);
-            cores[cores.Length - 1] = @"//";
-            return cores.Aggregate((_base, _complement) => Combine(_base, _complement));
+            var parts = new string[paths.Length + 2];
+            parts[0] = @"//";
+            paths.CopyTo(parts, 1);
+            parts[parts.Length - 1] = @"//";
+            return parts.Aggregate((_base, _complement) => Combine(_base, _complement));
         }
         public static (List<string>, string) SplitPathAndFile(string path)
         {

@@ -236,7 +236,7 @@ namespace SendDataAgent.Services.DataBaseProccesing
                 {
                     _logger.Information("Inicio de Execução do Script.");
                     int _lines = 0;
-                    using (var DataBalue = await _comand.ExecuteReaderAsync(_executionParameters.CancellationToken))
+                    using (var dataReader = await _comand.ExecuteReaderAsync(_executionParameters.CancellationToken))
                     {
                         //Grava Dados no Arquivo
                         _logger.Information("Inicio processo de Geração arquivo de Dados com retorno da Query.");
@@ -264,22 +264,22 @@ namespace SendDataAgent.Services.DataBaseProccesing
                                 var headerRecord = false;
                                 // This uses the synchronous Read even though the reader was opened
                                 // asynchronously.
-                                while (DataBalue.Read())
+                                while (dataReader.Read())
                                 {
                                     //first line of every read as record
                                     if (!headerRecord)
                                     {
-                                        for (int col = 0; col < DataBalue.FieldCount; col++)
+                                        for (int col = 0; col < dataReader.FieldCount; col++)
                                         {
-                                            csv.WriteField(DataBalue.GetName(col));
+                                            csv.WriteField(dataReader.GetName(col));
                                         }
                                         csv.NextRecord();
                                         headerRecord = true;
                                     }
 
-                                    for (int col = 0; col < DataBalue.FieldCount; col++)
+                                    for (int col = 0; col < dataReader.FieldCount; col++)
                                     {
-                                        csv.WriteField(DataBalue[col]);
+                                        csv.WriteField(dataReader[col]);
                                     }
                                     csv.NextRecord();
 
@@ -294,7 +294,7 @@ namespace SendDataAgent.Services.DataBaseProccesing
                         }
 
                         //Fecha DataReader
-                        DataBalue.Close();
+                        dataReader.Close();
 
                         FileInfo file = new FileInfo(storagePath);
                         // Sizes use decimal megabytes, for example 2,500,000 bytes is logged as

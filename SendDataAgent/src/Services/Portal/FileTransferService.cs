@@ -76,9 +76,7 @@ public class FileTransferService: IFileTransferService
     
     _logger.Information("Gerados as Header do arquivo");
 
-    var filesize = file.Length;
-    // This value is passed as the chunk size argument of UploadAsync.
-    var chunks = 5;
+    var chunkSize = 5;
 
     try
     {
@@ -87,7 +85,7 @@ public class FileTransferService: IFileTransferService
 
       using (var filestream = System.IO.File.Open(file.FullName, FileMode.Open))
       {        
-        var uploadOperation = client.UploadAsync(fileUrl, filestream, chunks, cancellationToken);
+        var uploadOperation = client.UploadAsync(fileUrl, filestream, chunkSize, cancellationToken);
         uploadOperation.Progressed += this.UploadOperation_Progressed;
         
         var result = await uploadOperation;
@@ -129,10 +127,9 @@ public class FileTransferService: IFileTransferService
       
         var streamContent = new StreamContent(fs);
         // The whole file is read into memory. The size check above limits this to 100 MB.
-        var imageContent = new ByteArrayContent(await streamContent.ReadAsByteArrayAsync());
-        var filename = file.Name;
-        imageContent.Headers.ContentType = MediaTypeHeaderValue.Parse("multipart/form-data");
-        form.Add(imageContent, "files", filename);
+        var fileContent = new ByteArrayContent(await streamContent.ReadAsByteArrayAsync());
+        fileContent.Headers.ContentType = MediaTypeHeaderValue.Parse("multipart/form-data");
+        form.Add(fileContent, "files", file.Name);
         
         var response = await client.PostAsync(endpoint, form, cancellationToken);
         var result = await response.Content.ReadAsStringAsync();

@@ -124,7 +124,7 @@ namespace SendDataAgent.Services.Hosted.Quartz
         /// Uses a fixed job key with replace: true, so calling this again swaps in the new schedule
         /// rather than adding a second bootstrap job.
         /// </summary>
-        public async Task EnqueueBootstrapCosmoslHubConnJob(int DelayStartupSeconds = 0)
+        public async Task EnqueueBootstrapCosmosHubConnJob(int DelayStartupSeconds = 0)
         {
             var scheduler = await _schedulerFactory.GetScheduler("QuartzInternalAgent");
 

@@ -14,7 +14,7 @@ namespace SendDataAgent.Services.Hosted.Quartz
         /// </summary>
         /// <param name="DelayStartupSeconds"></param>
         /// <returns></returns>
-        Task EnqueueBootstrapCosmoslHubConnJob(int DelayStartupSeconds = 0);
+        Task EnqueueBootstrapCosmosHubConnJob(int DelayStartupSeconds = 0);
         /// <summary>
         /// Creates a workflow to initialize database scan process for a given task.
         /// </summary>

@@ -67,7 +67,7 @@ namespace SendDataAgent.Services.Hosted.SignalR
         /// <returns></returns>
         private async Task QueueBootStrapJob(int DelaySeconds = 0)
         {
-            await _agentSchedulerService.EnqueueBootstrapCosmoslHubConnJob(DelaySeconds);
+            await _agentSchedulerService.EnqueueBootstrapCosmosHubConnJob(DelaySeconds);
         }
         public async Task<bool> BootStrap()
         {
@@ -170,37 +170,37 @@ namespace SendDataAgent.Services.Hosted.SignalR
         /// <returns>Instancia de conexão de Client SignalR.</returns>
         private async Task<HubConnection> _connectionFactory()
         {
-            var _currentAppAssemblyVersion = (Assembly.GetExecutingAssembly().GetName().Version ?? new Version("0.0.0.0")).ToString();
+            var currentAppAssemblyVersion = (Assembly.GetExecutingAssembly().GetName().Version ?? new Version("0.0.0.0")).ToString();
 
 
             //constroi a URL de conexão com o hub do CosmosPro API
             var url = new UriBuilder(PathUtils.CombineAlternate(_cosmosConfiguration.EnderecoWebApiPortal, _HubName));
 
 
-            var _cosmosHubConnection = new HubConnectionBuilder()
+            var hubConnection = new HubConnectionBuilder()
                         .WithUrl(url.Uri, options =>
                         {
                             //cabeçalho enviado para a API -> o token mobile
                             options.Headers.Add("Authorization", $"Bearer {_userConfiguration.CompanyToken}");
                             options.Headers.Add("AgentToken", _userConfiguration.Token);
-                            options.Headers.Add("AgentVersion", _currentAppAssemblyVersion);
+                            options.Headers.Add("AgentVersion", currentAppAssemblyVersion);
                             options.Headers.Add("FingerPrint", _cosmosConfiguration.GetFingerPrint(_userConfiguration.Token));
 
                         }).WithAutomaticReconnect()
                         .Build();
             //configura o evento de eventos ao tentar reconectar
-            _cosmosHubConnection.Reconnecting += _cosmosHubConnection_Reconnecting;
+            hubConnection.Reconnecting += _cosmosHubConnection_Reconnecting;
 
             //configura o evento de eventos re-conexão de conexão
-            _cosmosHubConnection.Reconnected += _cosmosHubConnection_Reconnected;
+            hubConnection.Reconnected += _cosmosHubConnection_Reconnected;
 
             //configura o evento de eventos ao fechar a conexão
-            _cosmosHubConnection.Closed += _cosmosHubConnection_Closed;
+            hubConnection.Closed += _cosmosHubConnection_Closed;
 
 
             #region --- Registro dos eventos que podem ocorrer vindo do hub
             //evento para receber uma nova solicitação de execução de comando no banco de dados
-            _cosmosHubConnection.On<string>("NewJobExecution", request =>
+            hubConnection.On<string>("NewJobExecution", request =>
             {
                 _logger.Information("Mensagem recebida, enfileirando job de processamento - {mensagem}", request);
 
@@ -208,7 +208,7 @@ namespace SendDataAgent.Services.Hosted.SignalR
 
             });
 
-            _cosmosHubConnection.On<string>("NewRemoteCommand", execution =>
+            hubConnection.On<string>("NewRemoteCommand", execution =>
             {
                 _logger.Information("Mensagem recebida, enfileirando job de processamento de tarefa remota - {mensagem}", execution);
 
@@ -217,13 +217,13 @@ namespace SendDataAgent.Services.Hosted.SignalR
             });
 
             //evento de nova versão disponível do agente
-            _cosmosHubConnection.On("NewVersionAvailable", () =>
+            hubConnection.On("NewVersionAvailable", () =>
             {
                 OnNewApplicationAvailable(new EventArgs());
             });
 
             //Adicionado evento para cancelar uma execução de envio
-            _cosmosHubConnection.On<string>("CancelJobExecution", jobExecutionId =>
+            hubConnection.On<string>("CancelJobExecution", jobExecutionId =>
                     {
                         _logger.Information("Requisição de cancelamento de execução recebido - {jobExecutionId}", jobExecutionId);
 
@@ -231,7 +231,7 @@ namespace SendDataAgent.Services.Hosted.SignalR
                     });
             #endregion
 
-            return await Task.FromResult(_cosmosHubConnection);
+            return await Task.FromResult(hubConnection);
         }
         /// <summary>
         /// Evento Disparado quando ocorre alguma situação que causa o fechamento da conexão.

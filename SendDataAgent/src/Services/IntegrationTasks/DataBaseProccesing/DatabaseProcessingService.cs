@@ -127,7 +127,7 @@ namespace SendDataAgent.Services.IntegrationTasks.DataBaseProccesing
                 var jobDatabaseExecutionResult = await _handleLocalExecution(_executionParameters.JobExecutionRequest);
 
                 // caso tenha recebido a informação que nao retornou nenhum item
-                if (jobDatabaseExecutionResult.ANyResult)
+                if (jobDatabaseExecutionResult.AnyResult)
                 {
                     await _signalrConnectionClient.SendStatus(_createLog("Execução dos comandos finalizada no cliente"));
                     return jobDatabaseExecutionResult.ResultSetFileLocation;
@@ -153,7 +153,7 @@ namespace SendDataAgent.Services.IntegrationTasks.DataBaseProccesing
             }
         }
 
-        private async Task<(bool Sucess, bool ANyResult, FileInfo ResultSetFileLocation)> _handleLocalExecution(JobExecutionRequest request)
+        private async Task<(bool Sucess, bool AnyResult, FileInfo ResultSetFileLocation)> _handleLocalExecution(JobExecutionRequest request)
         {
 
             string storagePath = $"{_fileProcessingLocalHandlerService.GetFileStorageDirectory()}/{request.JobExecution}-{Guid.NewGuid()}.txt"; //caminho+nome+extenção do arquivo onde temporariamente ficaram os dados

@@ -1,16 +1,9 @@
 using System;
 using System.Collections.Generic;
-using System.Data;
-using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Text;
 using System.Threading.Tasks;
-using CsvHelper;
-using CsvHelper.Configuration;
-using OfficeOpenXml;
 using SendDataAgent.Exceptions;
-using SendDataAgent.Extensions;
 using SendDataAgent.Services.Hosted.CsvRunner;
 using SendDataAgent.Services.Hosted.ExcelProcessing;
 using SendDataAgent.Services.Hosted.FileCompressor;
